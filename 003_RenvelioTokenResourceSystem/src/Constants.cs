@@ -1,0 +1,63 @@
+using System;
+using System.Configuration;
+using Renvelio.Token.Core;
+using Renvelio.Common.Logging;
+
+namespace Renvelio.Token.ResourceSystem
+{
+    class Constants
+    {
+        internal static int TIME_OUT
+        {
+            get
+            {
+                if (timeOut <= 0)
+                {
+                    try
+                    {
+                        timeOut = int.Parse(ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Timeout"]);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogSystem.Error(ex);
+                    }
+                }
+
+                return timeOut;
+            }
+        }
+
+        internal static int TIME_WRITE_LOG_TIME
+        {
+            get
+            {
+                if (timeWirteLogRam <= 0)
+                {
+                    try
+                    {
+                        timeWirteLogRam = int.Parse((ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.TimerWirteLogRam"] ?? "120000").ToString());
+                    }
+                    catch (Exception ex)
+                    {
+                        LogSystem.Error(ex);
+                    }
+                }
+
+                return timeWirteLogRam;
+            }
+        }
+
+        internal static string GET_AUTHENTICATED_BY_ADDRESS_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.GetAuthenticatedByAddress"];
+        internal static string GET_CREDENTIAL_DATA_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.GetCredentialData"];
+        internal static string SET_CREDENTIAL_DATA_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.SetCredentialData"];
+        internal static string SET_CREDENTIAL_ACCESS_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.SetCredentialAccessTime"];
+        internal static string ACS_BASE_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.Base"];
+
+        internal static string RESOUCE_SYSTEM_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.ResourceSystemCode"];
+        internal static string RESOUCE_VERSION = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Version"];
+        internal static string RESOUCE_CUSTOMER_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.CustomerCode"];
+
+        private static int timeOut = 0;
+        private static int timeWirteLogRam = 0;
+    }
+}
