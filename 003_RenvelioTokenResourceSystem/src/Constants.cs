@@ -56,6 +56,7 @@ namespace Renvelio.Token.ResourceSystem
         internal static string RESOUCE_SYSTEM_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.ResourceSystemCode"];
         internal static string RESOUCE_VERSION = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Version"];
         internal static string RESOUCE_CUSTOMER_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.CustomerCode"];
+        internal static string JWT_SECRET_KEY = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.JwtSecretKey"];
 
         private static int timeOut = 0;
         private static int timeWirteLogRam = 0;

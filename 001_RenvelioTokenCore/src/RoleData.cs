@@ -1,0 +1,7 @@
+namespace Renvelio.Token.Core
+{
+    public class RoleData
+    {
+        public string RoleCode { get; set; }
+    }
+}
