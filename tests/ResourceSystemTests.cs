@@ -59,6 +59,9 @@ namespace Security.Tests
 
             Assert.Equal("\"admin\"", Answer(Get("Me", "Bearer", "admin-token")));
             Assert.Equal("\"user\"", Answer(Get("Me", "TokenCode", "user-token")));
+            Assert.Equal("\"user\"", Answer(Get("Me", "TokenCode", "user-token")));
+            // The credential is cached until it expires: the ACS was asked once.
+            Assert.Single(Regex.Matches(ExampleServer.ReadLog("acs.log"), "GetAuthenticatedByAddress user-token ").Cast<Match>());
             Assert.Equal("\"pong\"", Answer(Get("Ping")));
         }
 
