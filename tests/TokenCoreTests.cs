@@ -17,6 +17,15 @@ namespace Security.Tests
             string base64 = BlowFish.EncryptToBase64("other key", "odd length");
             Assert.Equal("odd length", BlowFish.DecryptFromBase64("other key", base64));
             Assert.NotEqual("odd length", BlowFish.DecryptFromBase64("secret key", base64));
+
+            // Accented text comes back as it was, not with question marks.
+            Assert.Equal("Nguyễn Văn Ánh", blowFish.DecryptBytes(blowFish.EncryptBytes("Nguyễn Văn Ánh")));
+
+            // In CBC mode two equal blocks give different cipher blocks.
+            blowFish.EncryptionMode = BlowFish.Mode.CBC;
+            byte[] chained = blowFish.Encrypt("8 bytes!8 bytes!");
+            Assert.NotEqual(BitConverter.ToString(chained, 0, 8), BitConverter.ToString(chained, 8, 8));
+            Assert.Equal("8 bytes!8 bytes!", blowFish.DecryptBytes(Convert.ToBase64String(chained)));
         }
 
         [Fact]

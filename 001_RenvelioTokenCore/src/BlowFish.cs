@@ -30,6 +30,15 @@ namespace Renvelio.Token.Core
         private Mode mode = Mode.ECB;
 
         /// <summary>
+        /// The encryption mode; ECB unless set to CBC.
+        /// </summary>
+        public Mode EncryptionMode
+        {
+            get { return mode; }
+            set { mode = value; }
+        }
+
+        /// <summary>
         /// Creates a new instance of the Blowfish class wnd intializes it
         /// with the encryption key. Default encryption mode is ECB.
         /// </summary>
@@ -50,7 +59,7 @@ namespace Renvelio.Token.Core
         /// string by using Convert.ToBase64String().</returns>
         public byte[] Encrypt(string inString)
         {
-            byte[] inBuffer = Encoding.ASCII.GetBytes(inString.ToCharArray());
+            byte[] inBuffer = Encoding.UTF8.GetBytes(inString.ToCharArray());
             return EncryptBuffer(inBuffer);
         }
 
@@ -136,14 +145,14 @@ namespace Renvelio.Token.Core
                 byte[] outbuf = DecryptBuffer(buffer);
                 string outString = String.Empty;
 
-                outString += Encoding.ASCII.GetString(outbuf, 0, outbuf.Length);
+                outString += Encoding.UTF8.GetString(outbuf, 0, outbuf.Length);
                 if (outString.Length > 0)
                 {
                     for (int n = outString.Length - 1; n >= 0; n--)
                     {
                         // Sometimes, the strings are padded with several
                         // of the same non-printable character. So this removes those as well
-                        if (outString[n] != 0x0 && outString[n] > 0x11)
+                        if (outString[n] != 0x0 && outString[n] > 0x08)
                         {
                             if (n < outString.Length - 1)
                             {
