@@ -102,10 +102,18 @@ namespace Security.Tests
         [Fact]
         public void AccessTimesAreSentToTheAcs()
         {
-            Func<string, int> sent = log => Regex.Matches(log, "SetCredentialAccessTime user-token ").Count;
-            int before = sent(ExampleServer.ReadLog("acs.log"));
-            Answer(Get("Me", "TokenCode", "user-token"));
-            WaitForLog("acs.log", log => sent(log) > before);
+            // Each sync (every 2 s) carries the time of the request before it, also when the
+            // credential was cached before that.
+            Func<string, string[]> sent = log => Regex.Matches(log, "SetCredentialAccessTime user-token (.*)").Cast<Match>().Select(o => o.Groups[1].Value).ToArray();
+            for (int n = 0; n < 2; n++)
+            {
+                Thread.Sleep(2100);
+                int before = sent(ExampleServer.ReadLog("acs.log")).Length;
+                Answer(Get("Me", "TokenCode", "user-token"));
+                WaitForLog("acs.log", log => sent(log).Length > before);
+            }
+            string[] times = sent(ExampleServer.ReadLog("acs.log"));
+            Assert.NotEqual(times[times.Length - 2], times[times.Length - 1]);
         }
 
         [Fact]

@@ -47,9 +47,9 @@ namespace Renvelio.Token.ResourceSystem
         }
 
         /// <summary>
-        /// Adds the credential, or refreshes LastAccessTime on the entry already held for that
-        /// TokenCode, so each token appears at most once. Returns false if anything throws, and the
-        /// error is logged rather than passed on.
+        /// Adds the credential, or takes the entry already held for that TokenCode, so each token
+        /// appears at most once, and sets its LastAccessTime to now. Returns false if anything
+        /// throws, and the error is logged rather than passed on.
         /// </summary>
         internal static bool Push(Credential accessLog)
         {
@@ -75,7 +75,10 @@ namespace Renvelio.Token.ResourceSystem
                         query.Token.LastAccessTime = DateTime.Now;
                     }
                     else
+                    {
+                        accessLog.Token.LastAccessTime = DateTime.Now;
                         accessLogs.Add(accessLog);
+                    }
 
                     // The slot and the static field end up pointing at the same list object, so
                     // later changes through either one show up in both.

@@ -64,10 +64,12 @@ namespace Renvelio.Token.ResourceSystem
                 }
                 else
                 {
-                    dicData = new Dictionary<string, object>();
-                    CREDENTIAL_DATA.TryAdd(tokenCode, dicData);
+                    dicData = CREDENTIAL_DATA.GetOrAdd(tokenCode, new Dictionary<string, object>());
                 }
-                dicData[key] = value;
+                lock (dicData)
+                {
+                    dicData[key] = value;
+                }
                 result = true;
             }
             catch (Exception ex)
@@ -91,9 +93,12 @@ namespace Renvelio.Token.ResourceSystem
                         Dictionary<string, object> cre = null;
                         CREDENTIAL_DATA.TryGetValue(acsToken.Token.TokenCode, out cre);
 
-                        if (cre != null && cre.ContainsKey(key))
+                        if (cre != null)
                         {
-                            result = cre[key];
+                            lock (cre)
+                            {
+                                cre.TryGetValue(key, out result);
+                            }
                         }
                     }
                 }
