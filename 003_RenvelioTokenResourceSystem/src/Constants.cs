@@ -27,15 +27,15 @@ namespace Renvelio.Token.ResourceSystem
             }
         }
 
-        internal static int TIME_WRITE_LOG_TIME
+        internal static int TIME_WRITE_LOG_RAM
         {
             get
             {
-                if (timeWirteLogRam <= 0)
+                if (timeWriteLogRam <= 0)
                 {
                     try
                     {
-                        timeWirteLogRam = int.Parse((ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.TimerWirteLogRam"] ?? "120000").ToString());
+                        timeWriteLogRam = int.Parse(ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.TimerWirteLogRam"] ?? "120000");
                     }
                     catch (Exception ex)
                     {
@@ -43,7 +43,7 @@ namespace Renvelio.Token.ResourceSystem
                     }
                 }
 
-                return timeWirteLogRam;
+                return timeWriteLogRam;
             }
         }
 
@@ -53,12 +53,12 @@ namespace Renvelio.Token.ResourceSystem
         internal static string SET_CREDENTIAL_ACCESS_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.SetCredentialAccessTime"];
         internal static string ACS_BASE_URI = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.AcsTokenGet.Uri.Base"];
 
-        internal static string RESOUCE_SYSTEM_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.ResourceSystemCode"];
-        internal static string RESOUCE_VERSION = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Version"];
-        internal static string RESOUCE_CUSTOMER_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.CustomerCode"];
+        internal static string RESOURCE_SYSTEM_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.ResourceSystemCode"];
+        internal static string RESOURCE_VERSION = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Version"];
+        internal static string RESOURCE_CUSTOMER_CODE = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.CustomerCode"];
         internal static string JWT_SECRET_KEY = ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.JwtSecretKey"];
 
         private static int timeOut = 0;
-        private static int timeWirteLogRam = 0;
+        private static int timeWriteLogRam = 0;
     }
 }

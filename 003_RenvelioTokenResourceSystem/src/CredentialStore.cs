@@ -521,12 +521,12 @@ namespace Renvelio.Token.ResourceSystem
             {
                 lock (LOCK)
                 {
-                    if (Constants.TIME_WRITE_LOG_TIME > 0)
+                    if (Constants.TIME_WRITE_LOG_RAM > 0)
                     {
 
-                        if (Constants.TIME_WRITE_LOG_TIME > 0 && timerWriteLogRam == null)
+                        if (Constants.TIME_WRITE_LOG_RAM > 0 && timerWriteLogRam == null)
                         {
-                            timerWriteLogRam = new Timer(TimerWriteLogRamTick, null, 5000, Constants.TIME_WRITE_LOG_TIME);
+                            timerWriteLogRam = new Timer(TimerWriteLogRamTick, null, 5000, Constants.TIME_WRITE_LOG_RAM);
                         }
                     }
 
@@ -545,12 +545,12 @@ namespace Renvelio.Token.ResourceSystem
                 LogSystem.Debug("TimerWriteLogRamTick.1");
                 System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
                 LogSession.Info(String.Format("{0}____{1}____{2}____{3}____{4}____{5}",
-                    Constants.RESOUCE_SYSTEM_CODE,
-                    Constants.RESOUCE_VERSION,
+                    Constants.RESOURCE_SYSTEM_CODE,
+                    Constants.RESOURCE_VERSION,
                     (decimal)process.PrivateMemorySize64 / (1024 * 1024),
                     "",
                     GetIpLocal(),
-                    Constants.RESOUCE_CUSTOMER_CODE));
+                    Constants.RESOURCE_CUSTOMER_CODE));
                 LogSystem.Debug("TimerWriteLogRamTick.2");
             }
             catch (Exception ex)

@@ -30,9 +30,7 @@ namespace Renvelio.Token.ResourceSystem.AcsApi
                         httpClient.DefaultRequestHeaders.Accept.Clear();
                         httpClient.Timeout = new TimeSpan(0, 0, Constants.TIME_OUT);
                         httpClient.DefaultRequestHeaders.Add("TokenCode", tokenCode);
-                        // The constant's spelling must match its declaration elsewhere, so it has
-                        // to be used exactly as written.
-                        httpClient.DefaultRequestHeaders.Add("ResourceSystemCode", Constants.RESOUCE_SYSTEM_CODE);
+                        httpClient.DefaultRequestHeaders.Add("ResourceSystemCode", Constants.RESOURCE_SYSTEM_CODE);
                         httpClient.DefaultRequestHeaders.Add("DataKey", dataKey);
 
                         HttpResponseMessage response = httpClient.GetAsync(Constants.GET_CREDENTIAL_DATA_URI).Result;
@@ -96,7 +94,7 @@ namespace Renvelio.Token.ResourceSystem.AcsApi
 
                         // The body carries the resource system code together with the token and
                         // key, so a value written here is scoped to this system.
-                        CredentialData credentialData = new CredentialData(Constants.RESOUCE_SYSTEM_CODE, tokenCode, dataKey, data);
+                        CredentialData credentialData = new CredentialData(Constants.RESOURCE_SYSTEM_CODE, tokenCode, dataKey, data);
 
                         var response = httpClient.PostAsJsonAsync(Constants.SET_CREDENTIAL_DATA_URI, credentialData).Result;
                         Renvelio.Common.Logging.LogSystem.Debug(String.Format("Request URI: {0}{1}", Constants.ACS_BASE_URI, Constants.SET_CREDENTIAL_DATA_URI));
