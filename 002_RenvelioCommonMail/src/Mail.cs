@@ -37,13 +37,13 @@ namespace Renvelio.Common.Mail
             bool rs = false;
             try
             {
-                MemoryStream streram = new MemoryStream(data);
+                MemoryStream stream = new MemoryStream(data);
                 if (ListAttachment == null)
                 {
                     ListAttachment = new List<Attachment>();
                 }
                 // The content type is inferred from the extension in name.
-                ListAttachment.Add(new Attachment(streram, name));
+                ListAttachment.Add(new Attachment(stream, name));
                 rs = true;
             }
             catch (Exception)

@@ -85,13 +85,13 @@ namespace Renvelio.Token.ResourceSystem
             object result = null;
             try
             {
-                Credential acsToken = (Credential)HttpContext.Current.User.Identity;
-                if (acsToken != null && acsToken.Token != null)
+                Credential credential = (Credential)HttpContext.Current.User.Identity;
+                if (credential != null && credential.Token != null)
                 {
-                    if (CREDENTIAL_DATA.ContainsKey(acsToken.Token.TokenCode))
+                    if (CREDENTIAL_DATA.ContainsKey(credential.Token.TokenCode))
                     {
                         Dictionary<string, object> cre = null;
-                        CREDENTIAL_DATA.TryGetValue(acsToken.Token.TokenCode, out cre);
+                        CREDENTIAL_DATA.TryGetValue(credential.Token.TokenCode, out cre);
 
                         if (cre != null)
                         {
@@ -561,17 +561,17 @@ namespace Renvelio.Token.ResourceSystem
 
         private static string GetIpLocal()
         {
-            string id = "";
+            string result = "";
             IPAddress[] localIPs = Dns.GetHostAddresses(Dns.GetHostName());
             if (localIPs != null && localIPs.Count() > 0)
             {
-                id = string.Join(",", localIPs.Where(k => k.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(k => k.ToString()));
-                if (id.EndsWith(","))
+                result = string.Join(",", localIPs.Where(k => k.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(k => k.ToString()));
+                if (result.EndsWith(","))
                 {
-                    id = id.Substring(0, id.Length - 2);
+                    result = result.Substring(0, result.Length - 2);
                 }
             }
-            return id;
+            return result;
         }
         #endregion
     }

@@ -12,8 +12,8 @@ namespace Renvelio.Backend.EFMODEL
         {
             try
             {
-                System.Reflection.PropertyInfo pinfom = typeof(RAW).GetProperty("GROUP_CODE");
-                pinfom.SetValue(raw, groupCode);
+                System.Reflection.PropertyInfo pinfo = typeof(RAW).GetProperty("GROUP_CODE");
+                pinfo.SetValue(raw, groupCode);
             }
             catch (Exception ex)
             {

@@ -12,10 +12,10 @@ namespace Renvelio.Backend.EFMODEL
         {
             try
             {
-                System.Reflection.PropertyInfo pinfom = typeof(RAW).GetProperty("IS_ACTIVE");
-                if (pinfom.GetValue(raw) == null)
+                System.Reflection.PropertyInfo pinfo = typeof(RAW).GetProperty("IS_ACTIVE");
+                if (pinfo.GetValue(raw) == null)
                 {
-                    pinfom.SetValue(raw, (short)1);
+                    pinfo.SetValue(raw, (short)1);
                 }
             }
             catch (Exception ex)

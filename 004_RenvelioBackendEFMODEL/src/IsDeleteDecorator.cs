@@ -12,8 +12,8 @@ namespace Renvelio.Backend.EFMODEL
         {
             try
             {
-                System.Reflection.PropertyInfo pinfom = typeof(RAW).GetProperty("IS_DELETE");
-                pinfom.SetValue(raw, (short)0);
+                System.Reflection.PropertyInfo pinfo = typeof(RAW).GetProperty("IS_DELETE");
+                pinfo.SetValue(raw, (short)0);
             }
             catch (Exception ex)
             {
