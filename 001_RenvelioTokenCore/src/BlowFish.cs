@@ -47,7 +47,7 @@ namespace Renvelio.Token.Core
         {
             if (key == null || key.Length == 0)
                 throw new ArgumentNullException("key", "key must be a valid string");
-            this.key = Encoding.ASCII.GetBytes(key.ToCharArray());
+            this.key = Encoding.ASCII.GetBytes(key);
             mode = Mode.ECB;
         }
 
@@ -143,9 +143,7 @@ namespace Renvelio.Token.Core
             {
                 byte[] buffer = Convert.FromBase64String(base64String);
                 byte[] outbuf = DecryptBuffer(buffer);
-                string outString = String.Empty;
-
-                outString += Encoding.UTF8.GetString(outbuf, 0, outbuf.Length);
+                string outString = Encoding.UTF8.GetString(outbuf, 0, outbuf.Length);
                 if (outString.Length > 0)
                 {
                     for (int n = outString.Length - 1; n >= 0; n--)
@@ -190,9 +188,6 @@ namespace Renvelio.Token.Core
         /// <returns>Base64 encoded result.</returns>
         public string Decrypt(byte[] inBuffer)
         {
-            int l = inBuffer.Length;
-            if (l % 8 != 0)
-                l += 8 - (l % 8);
             byte[] outbuf = DecryptBuffer(inBuffer);
             return Convert.ToBase64String(outbuf);
         }

@@ -274,7 +274,7 @@ namespace Renvelio.Token.ResourceSystem
                         default://Edit
                             if (CREDENTIALS.ContainsKey(tokenCode))
                             {
-                                bool success = CREDENTIALS.TryRemove(tokenCode, out cre); //chinh sua object
+                                CREDENTIALS.TryRemove(tokenCode, out cre); //chinh sua object
                             }
                             CREDENTIALS.TryAdd(tokenCode, credential);
                             break;
@@ -405,7 +405,7 @@ namespace Renvelio.Token.ResourceSystem
             string result = null;
             try
             {
-                HttpRequestBase request = (HttpRequestBase)((System.Web.HttpContextWrapper)(actionContext.Request.Properties["MS_HttpContext"])).Request;
+                HttpRequestBase request = ((System.Web.HttpContextWrapper)actionContext.Request.Properties["MS_HttpContext"]).Request;
 
                 string address = request.ServerVariables["HTTP_X_FORWARDED_FOR"];
                 if (!string.IsNullOrEmpty(address))
@@ -458,7 +458,6 @@ namespace Renvelio.Token.ResourceSystem
 
         internal static void ScanAccessLog()
         {
-            int dueTime;
             try
             {
                 if (AccessLogCache.Time >= 0)
@@ -468,8 +467,7 @@ namespace Renvelio.Token.ResourceSystem
                 {
                     if (AccessLogCache.Time == -1)
                     {
-                        dueTime = int.Parse(ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Scheduler.ScanAccessLogJob"] ?? "0");
-                        AccessLogCache.Time = dueTime;
+                        AccessLogCache.Time = int.Parse(ConfigurationManager.AppSettings["Renvelio.Token.ResourceSystem.Scheduler.ScanAccessLogJob"] ?? "0");
                         if (AccessLogCache.Time > 0 && timer == null)
                         {
                             timer = new Timer(AccessTickTimer, null, 5000, AccessLogCache.Time);
