@@ -57,15 +57,7 @@ namespace Renvelio.Token.ResourceSystem
             bool result = false;
             try
             {
-                Dictionary<string, object> dicData = null;
-                if (CREDENTIAL_DATA.ContainsKey(tokenCode))
-                {
-                    CREDENTIAL_DATA.TryGetValue(tokenCode, out dicData);
-                }
-                else
-                {
-                    dicData = CREDENTIAL_DATA.GetOrAdd(tokenCode, new Dictionary<string, object>());
-                }
+                Dictionary<string, object> dicData = CREDENTIAL_DATA.GetOrAdd(tokenCode, k => new Dictionary<string, object>());
                 lock (dicData)
                 {
                     dicData[key] = value;
